@@ -1,0 +1,42 @@
+using System;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
+using Soss.Client;
+
+
+namespace Soss.Compat.WSAF
+{
+	//
+	// Data accessor used by the cache that serializes objects with the
+	// NetDataContractSerializer.
+	//
+
+	internal class CustomDataAccessor : DataAccessor
+	{
+		protected CustomDataAccessor(Soss.Client.StateServerKey key)
+			: base(key, false)
+		{
+
+		}
+		public static CustomDataAccessor CreateDataAccessor(Soss.Client.StateServerKey key)
+		{
+			CustomDataAccessor cda = new CustomDataAccessor(key);
+
+			return cda;
+		}
+
+		protected override void Serialize(Stream stream, Object obj)
+		{
+			NetDataContractSerializer serializer = new NetDataContractSerializer();
+			serializer.WriteObject(stream, obj);
+		}
+
+		protected override object Deserialize(Stream stream)
+		{
+			NetDataContractSerializer deserializer = new NetDataContractSerializer();
+			object obj = deserializer.ReadObject(stream);
+			return obj;
+		}
+	}
+}
