@@ -11,12 +11,11 @@ namespace Soss.Client
 	public delegate object Deserializer(Stream stream);
 
 	/// <summary>
-	/// How DataAccessor.Put treats an object that is, or is not, there. None: insert or replace.
+	/// How DataAccessor.Put treats an object that is, or is not, there. No options: insert or replace.
 	/// </summary>
 	[Flags]
 	public enum PutOptions
 	{
-		None = 0,
 		// fail when the object is there
 		Create = 1,
 		// fail unless the stored version is PutParams.ObjectVersion
