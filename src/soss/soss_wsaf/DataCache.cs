@@ -358,8 +358,7 @@ namespace Soss.Compat.WSAF
 			{
 				throw new ArgumentNullException("value");
 			}
-			DataCacheItemVersion ver = PutImpl(key, value, null, DefaultTTL);
-			return ver;
+			return PutImpl(key, value, null, DefaultTTL);
 		}
 
 		/// <summary>
@@ -398,8 +397,7 @@ namespace Soss.Compat.WSAF
 			{
 				throw new ArgumentNullException("oldVersion");
 			}
-			DataCacheItemVersion ver = PutImpl(key, value, oldVersion, DefaultTTL);
-			return ver;
+			return PutImpl(key, value, oldVersion, DefaultTTL);
 		}
 
 
@@ -444,8 +442,7 @@ namespace Soss.Compat.WSAF
 			{
 				throw new ArgumentException("Timeout parameter's value must be a non-negative number");
 			}
-			DataCacheItemVersion ver = PutImpl(key, value, null, timeout);
-			return ver;
+			return PutImpl(key, value, null, timeout);
 		}
 
 
@@ -497,8 +494,7 @@ namespace Soss.Compat.WSAF
 			{
 				throw new ArgumentException("Timeout parameter's value must be a non-negative number");
 			}
-			DataCacheItemVersion ver = PutImpl(key, value, oldVersion, timeout);
-			return ver;
+			return PutImpl(key, value, oldVersion, timeout);
 		}
 
 
@@ -583,8 +579,7 @@ namespace Soss.Compat.WSAF
 			{
 				throw new ArgumentException("Timeout parameter's value must be a non-negative number");
 			}
-			DataCacheItemVersion ver = PutAndUnlockImpl(key, value, lockHandle, timeout);
-			return ver;
+			return PutAndUnlockImpl(key, value, lockHandle, timeout);
 		}
 
 		/// <summary>
@@ -611,9 +606,7 @@ namespace Soss.Compat.WSAF
 			{
 				throw new ArgumentNullException("key");
 			}
-			bool res = RemoveImpl(key, null, null);
-
-			return res;
+			return RemoveImpl(key, null, null);
 		}
 
 
@@ -647,9 +640,7 @@ namespace Soss.Compat.WSAF
 			{
 				throw new ArgumentNullException("lockHandle");
 			}
-			bool res = RemoveImpl(key, null, lockHandle);
-
-			return res;
+			return RemoveImpl(key, null, lockHandle);
 		}
 
 		/// <summary>
@@ -803,7 +794,7 @@ namespace Soss.Compat.WSAF
 				da.LockWhenReading = false;
 			}
 
-			ReadResult result = new ReadResult();
+			ReadResult result;
 
 			try
 			{
@@ -1238,18 +1229,15 @@ namespace Soss.Compat.WSAF
 		/// </summary>
 		internal static DataCacheException NewException(int errCode)
 		{
-			DataCacheException de = new DataCacheException(_className, errCode, "");
-			return de;
+			return new DataCacheException(_className, errCode, "");
 		}
 		internal static DataCacheException NewException(int errCode, String message, Exception innerException)
 		{
-			DataCacheException de = new DataCacheException(_className, errCode, message, innerException);
-			return de;
+			return new DataCacheException(_className, errCode, message, innerException);
 		}
 		internal static DataCacheException NewException(int errCode, string message, Exception innerException, System.Collections.IDictionary exceptionData)
 		{
-			DataCacheException de = NewException(errCode, message, innerException);
-			return de;
+			return NewException(errCode, message, innerException);
 		}
 
 

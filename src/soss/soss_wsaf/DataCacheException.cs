@@ -131,7 +131,7 @@ namespace Soss.Compat.WSAF
 				}
 				else
 				{
-					sb.AppendFormat(CultureInfo.CurrentUICulture, "{0}, {1}", new object[2] { k, Data[k] });
+					sb.AppendFormat(CultureInfo.CurrentUICulture, "{0}, {1}", k, Data[k]);
 				}
 
 			}

@@ -68,8 +68,7 @@ namespace Soss.Compat.WSAF
 		{
 			get
 			{
-				object tempObj = _value;
-				return tempObj;
+				return _value;
 			}
 		}
 
@@ -124,13 +123,8 @@ namespace Soss.Compat.WSAF
 		/// </summary>	
 		public override String ToString()
 		{
-			System.Globalization.CultureInfo tempCI = System.Globalization.CultureInfo.InvariantCulture;
-			object[] itemString = new object[4];
-			itemString[0] = this.CacheName;
-			itemString[1] = this.Key;
-			itemString[2] = this.Value;
-			itemString[3] = this.Version;
-			return String.Format(tempCI, "{0}:{1}:{2}:{3}", itemString);
+			return String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}:{1}:{2}:{3}",
+				this.CacheName, this.Key, this.Value, this.Version);
 		}
 	}
 }

@@ -21,9 +21,7 @@ namespace Soss.Compat.WSAF
 		}
 		public static CustomDataAccessor CreateDataAccessor(Soss.Client.StateServerKey key)
 		{
-			CustomDataAccessor cda = new CustomDataAccessor(key);
-
-			return cda;
+			return new CustomDataAccessor(key);
 		}
 
 		protected override void Serialize(Stream stream, Object obj)
@@ -35,8 +33,7 @@ namespace Soss.Compat.WSAF
 		protected override object Deserialize(Stream stream)
 		{
 			NetDataContractSerializer deserializer = new NetDataContractSerializer();
-			object obj = deserializer.ReadObject(stream);
-			return obj;
+			return deserializer.ReadObject(stream);
 		}
 	}
 }
