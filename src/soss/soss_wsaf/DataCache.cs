@@ -826,16 +826,16 @@ namespace Soss.Compat.WSAF
 					onfEx);
 
 			}
-			catch (ObjectLockedException _objLckEx)
+			catch (ObjectLockedException objLckEx)
 			{
 				throw DataCache.NewException(11,
 					"Object locked",
-					_objLckEx);
+					objLckEx);
 			}
 		}
 
 		/// <summary>
-		///  GetMIetadataImpl implements getting an object metadata from cache.
+		///  GetMetadataImpl implements getting an object metadata from cache.
 		/// Identifying parameters:
 		///		key - The key corresponding to the object to retrieve from the cache cluster.
 		/// Returns:
@@ -892,11 +892,11 @@ namespace Soss.Compat.WSAF
 					onfEx);
 
 			}
-			catch (ObjectLockedException _objLckEx)
+			catch (ObjectLockedException objLckEx)
 			{
 				throw DataCache.NewException(11,
 					"Object locked",
-					_objLckEx);
+					objLckEx);
 			}
 		}
 

@@ -79,21 +79,21 @@ namespace Soss.Compat.WSAF
 				throw new ArgumentNullException("cacheName");
 			}
 
-			DataCache l_cache;
+			DataCache cache;
 			try
 			{
 				System.Threading.Monitor.Enter(_lckObject);
 				if (!_namedCaches.ContainsKey(cacheName))
 				{
 					Logger.LogVerboseMsg(string.Format("Creating a new DataCache instance: '{0}'", cacheName));
-					l_cache = CreateDataCache(cacheName);
+					cache = CreateDataCache(cacheName);
 					// Place the cache handle in the the cache hash
-					_namedCaches[cacheName] = l_cache;
+					_namedCaches[cacheName] = cache;
 				}
 				else
 				{
 					Logger.LogVerboseMsg(string.Format("The DataCache instance '{0}' already exists, returning it.", cacheName));
-					l_cache = (DataCache)_namedCaches[cacheName];
+					cache = (DataCache)_namedCaches[cacheName];
 				}
 			}
 			catch (StateServerException ssEx)
@@ -111,7 +111,7 @@ namespace Soss.Compat.WSAF
 				System.Threading.Monitor.Exit(_lckObject);
 			}
 
-			return l_cache;
+			return cache;
 		}
 
 		/// <summary>
