@@ -956,14 +956,9 @@ namespace Soss.Compat.WSAF
 			ObjectPreemptionPriority priority = ObjectPreemptionPriority.High;
 			p.CreateInfo = new CreateInfo(timeout, createIfMissing, priority, null, preload);
 
-			CustomDataAccessor da = null;
-
 			try
 			{
-				if (da == null)
-				{
-					da = CustomDataAccessor.CreateDataAccessor(_ns.CreateKey(key));
-				}
+				CustomDataAccessor da = CustomDataAccessor.CreateDataAccessor(_ns.CreateKey(key));
 
 				if (oldVersion == null)
 				{
@@ -1139,7 +1134,7 @@ namespace Soss.Compat.WSAF
 				}
 				else
 				{
-					if (objGot != null && version.CompareTo(verGot) == 0)
+					if (version.CompareTo(verGot) == 0)
 					{
 						DeleteResult res = da.Delete(DeleteOptions.Delete);
 						switch (res)
